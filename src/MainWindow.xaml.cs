@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace SuperVpn
+{
+    public partial class MainWindow : Window
+    {
+    }
+}
