@@ -192,7 +192,7 @@ namespace SuperVpn
                 // which marshal back to the dispatcher.
                 await Task.Run(() =>
                 {
-                    var zaldeliaHttp = new ZALDELIAHttp("login", dict, this, 5);
+                    var zaldeliaHttp = new THGHttp("login", dict, this, 5);
                     zaldeliaHttp.AsyncRequest();
                 });
             }
@@ -215,7 +215,7 @@ namespace SuperVpn
             {
                 // Auto-login sends no username or password. Its result still goes through Success
                 // or Failure.
-                ZALDELIAHttp http = new("login", null, this, 5);
+                THGHttp http = new("login", null, this, 5);
                 http.AsyncRequest();
             }
             catch { }
