@@ -23,7 +23,7 @@ namespace SuperVpn.Tests
             public void Failure(string key, string error) => Result.TrySetResult(("Failure", key, error));
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

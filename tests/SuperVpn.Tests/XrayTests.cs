@@ -22,10 +22,7 @@ namespace SuperVpn.Tests
         public void The_core_takes_connections_on_its_socks_port_and_a_second_start_ends_the_first()
         {
             DateTime began = DateTime.Now.AddSeconds(-1);
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            int port = ApiTests.FreePort();
             string config = Path.GetTempFileName();
             File.WriteAllText(config, "{\"inbounds\":[{\"listen\":\"127.0.0.1\",\"port\":" + port
                 + ",\"protocol\":\"socks\",\"settings\":{\"auth\":\"noauth\"}}],\"outbounds\":[{\"protocol\":\"freedom\"}]}");
