@@ -47,11 +47,17 @@ namespace SuperVpn
 
         private void SetupUI()
         {
+            // A typed or restored account stays; only an empty box or the previous placeholder,
+            // which lb_account still shows, takes the new one.
+            bool showsHint = string.IsNullOrEmpty(tb_account.Text) || tb_account.Text.Equals(lb_account.Content);
             lb_account.Content = LanguageHelper.Instance().GetTranslation("003"); //Hint => Please enter your account
             // The account box uses the translated hint as placeholder text. TextBoxFocus,
             // TextBoxLostFouce and CheckInput compare against this same translation, so it is
             // rewritten whenever the language changes.
-            tb_account.Text = LanguageHelper.Instance().GetTranslation("003"); //Hint => Please enter your account
+            if (showsHint)
+            {
+                tb_account.Text = LanguageHelper.Instance().GetTranslation("003"); //Hint => Please enter your account
+            }
             lb_password.Content = LanguageHelper.Instance().GetTranslation("004"); //Hint => Please enter your password
             passHintLab.Content = LanguageHelper.Instance().GetTranslation("004"); //Hint => Please enter your password
             bt_login.Content = LanguageHelper.Instance().GetTranslation("001"); //Hint => Log In
@@ -229,12 +235,12 @@ namespace SuperVpn
             // usable user.
             if (AppConfig.User != null)
             {
-                // Credentials are saved only for UserType "1". They are trimmed here, while the
-                // login request sent the untrimmed text.
+                // Credentials are saved only for UserType "1". The account is trimmed here, while
+                // the login request sent the untrimmed text; the password is kept as it was sent.
                 if (AppConfig.User.UserType == "1")
                 {
                     AppConfigHelper.SetVal("key_username", this.tb_account.Text.ToString().Trim());
-                    AppConfigHelper.SetVal("key_userpass", ProtectPassword(this.tb_password.Password.ToString().Trim()));
+                    AppConfigHelper.SetVal("key_userpass", ProtectPassword(this.tb_password.Password.ToString()));
                 }
                 var mainWindow = new MainWindow();
                 // The main window becomes the application's main window and is shown before this

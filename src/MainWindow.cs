@@ -116,10 +116,11 @@ namespace SuperVpn
         /// <summary>
         /// Handles a connect_info reply on the UI thread. If "type" is present, only the value "1"
         /// is acted on: it clears the system proxy, resets the button and offers free time. Any
-        /// other type value does nothing. Without "type", the server check runs. A parse error
-        /// re-enables the button and shows a message.
+        /// other type value does nothing. Without "type", the server check runs. A parse error, or
+        /// an error in the server check or in writing the config, re-enables the button and shows
+        /// a message.
         /// </summary>
-        private void SetConnectConfig(string result)
+        private async void SetConnectConfig(string result)
         {
             try
             {
@@ -139,7 +140,7 @@ namespace SuperVpn
                     }
                     else
                     {
-                        CheckServerAsync();
+                        await CheckServerAsync();
                     }
                 }
             }
@@ -816,10 +817,6 @@ namespace SuperVpn
             {
                 this.ResumeConnState();
             }
-            finally
-            {
-                this.btConn.IsEnabled = true;
-            }
         }
 
         /// <summary>
@@ -1001,6 +998,7 @@ namespace SuperVpn
             // num is the index within the filtered list, not within lineListAll. For example, the
             // third free line gets index 2 even if paid lines come before it.
             int num = -1;
+            int selectedIndex = -1;
             this.LineList.ItemsSource = null;
             foreach (var item in lineListAll)
             {
@@ -1015,13 +1013,15 @@ namespace SuperVpn
                             // CurLine changes only if the saved line_id is among the filtered
                             // lines. Otherwise the previous CurLine is kept.
                             CurLine = item;
-                            LineList.SelectedIndex = num;
+                            selectedIndex = num;
                             SetCurLine(CurLine);
                         }
                     }
                 }
             }
             this.LineList.ItemsSource = lineList;
+            // The index is set once the items are there; an empty list would reset it to -1.
+            LineList.SelectedIndex = selectedIndex;
             if (LineList.SelectedIndex > -1)
             {
                 LineList.ScrollIntoView(LineList.Items[LineList.SelectedIndex]);

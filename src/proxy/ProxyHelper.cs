@@ -342,7 +342,7 @@ namespace SuperVpn.proxy
                 {
                     type = "field",
                     outboundTag = "direct",
-                    domain = new System.Collections.Generic.List<string>()
+                    ip = new System.Collections.Generic.List<string>()
                     {
                         "geoip:private",
                         "geoip:cn"
