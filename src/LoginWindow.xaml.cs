@@ -4,7 +4,6 @@ using SuperVpn.common;
 using System.Threading.Tasks;
 using System.Diagnostics;
 using System.Windows.Input;
-using System.Windows.Media;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text;
@@ -16,7 +15,6 @@ namespace SuperVpn
     /// </summary>
     public partial class LoginWindow : Window, IResponse
     {
-        private LanguageHelper languageHelper;
         public LoginWindow()
         {
             InitializeComponent();
@@ -63,7 +61,7 @@ namespace SuperVpn
             bt_login.Content = LanguageHelper.Instance().GetTranslation("001"); //Hint => Log In
             bt_to_auto_login.Content = LanguageHelper.Instance().GetTranslation("002"); //Hint => Automatic Login
             bt_to_register.Content = LanguageHelper.Instance().GetTranslation("085"); //Hint => Registration
-            imgChangeLanguage.Source = (ImageSource)LanguageHelper.Instance().GetLanguageImage(); //Hint => Language Image
+            imgChangeLanguage.Source = LanguageHelper.Instance().GetLanguageImage(); //Hint => Language Image
         }
 
         /// <summary>
@@ -239,8 +237,8 @@ namespace SuperVpn
                 // the login request sent the untrimmed text; the password is kept as it was sent.
                 if (AppConfig.User.UserType == "1")
                 {
-                    AppConfigHelper.SetVal("key_username", this.tb_account.Text.ToString().Trim());
-                    AppConfigHelper.SetVal("key_userpass", ProtectPassword(this.tb_password.Password.ToString()));
+                    AppConfigHelper.SetVal("key_username", this.tb_account.Text.Trim());
+                    AppConfigHelper.SetVal("key_userpass", ProtectPassword(this.tb_password.Password));
                 }
                 var mainWindow = new MainWindow();
                 // The main window becomes the application's main window and is shown before this
