@@ -162,7 +162,7 @@ namespace SuperVpn
         /// run before BeginConnect, because xray is started with that file and the system proxy
         /// uses that port.
         /// </summary>
-        public void PreConnetct()
+        public void PreConnect()
         {
             using (StreamWriter writer = new StreamWriter(Path.Combine(System.Windows.Forms.Application.StartupPath, "Resources", "config.json"), false))
             {
@@ -188,7 +188,7 @@ namespace SuperVpn
             }
             else
             {
-                PreConnetct();
+                PreConnect();
             }
         }
 
@@ -232,7 +232,7 @@ namespace SuperVpn
 
                                 if (response == "OK" || response == "K")
                                 {
-                                    PreConnetct();
+                                    PreConnect();
                                 }
                                 else
                                 {
@@ -346,7 +346,7 @@ namespace SuperVpn
                 // attached. The first tick comes after 120000 ms (2 minutes), so no tick is
                 // missed.
                 taskTimer = new System.Timers.Timer { Enabled = true, Interval = interval };
-                taskTimer.Elapsed += new System.Timers.ElapsedEventHandler(this.Time_Elapsed1);
+                taskTimer.Elapsed += new System.Timers.ElapsedEventHandler(this.TaskTimer_Elapsed);
             }
             catch (Exception)
             {
@@ -357,7 +357,7 @@ namespace SuperVpn
         /// Runs on a thread-pool thread. GetUserInfo only sends the request, and the reply is
         /// marshalled in Success.
         /// </summary>
-        private void Time_Elapsed1(object sender, System.Timers.ElapsedEventArgs e)
+        private void TaskTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             GetUserInfo();
         }
@@ -779,7 +779,7 @@ namespace SuperVpn
             }
         }
 
-        public void DoConnenct()
+        public void DoConnect()
         {
             // Clears exclusions left by an earlier attempt, so a new connect starts with no
             // ignored servers.
@@ -810,7 +810,7 @@ namespace SuperVpn
                         MessageBoxHelper.ShowWarning(this, common.LanguageHelper.Instance().GetTranslation("027"));
                         return;
                     }
-                    DoConnenct();
+                    DoConnect();
                 }
             }
             catch
@@ -821,7 +821,7 @@ namespace SuperVpn
 
         /// <summary>
         /// CurLine may be null here, in which case line_id is sent as null. ConnClick checks for
-        /// this before calling DoConnenct.
+        /// this before calling DoConnect.
         /// </summary>
         private async void getConnectInfo()
         {
@@ -977,7 +977,7 @@ namespace SuperVpn
                 CloseLink();
             }
             SelectLine_Click();
-            DoConnenct();
+            DoConnect();
         }
 
         /// <summary>
