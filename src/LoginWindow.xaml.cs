@@ -50,8 +50,8 @@ namespace SuperVpn
             bool showsHint = string.IsNullOrEmpty(tb_account.Text) || tb_account.Text.Equals(lb_account.Content);
             lb_account.Content = LanguageHelper.Instance().GetTranslation("003"); //Hint => Please enter your account
             // The account box uses the translated hint as placeholder text. TextBoxFocus,
-            // TextBoxLostFouce and CheckInput compare against this same translation, so it is
-            // rewritten whenever the language changes.
+            // TextBoxLostFouce and CheckInput compare against this same translation, so while it
+            // shows, it is rewritten whenever the language changes.
             if (showsHint)
             {
                 tb_account.Text = LanguageHelper.Instance().GetTranslation("003"); //Hint => Please enter your account
